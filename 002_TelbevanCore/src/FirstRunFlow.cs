@@ -1,15 +1,6 @@
 namespace Telbevan.Core;
 
 /// <summary>
-/// Where the first-run walkthrough sits. Ordered: progress and the back arrow
-/// use it, so a reorder is a deliberate edit.
-/// </summary>
-public enum FlowStep { Welcome, HowItWorks, YourKey, TryIt, AllSet }
-
-/// <summary>Try-it outcome, kept as a plain state machine.</summary>
-public enum TryState { Idle, Working, Done, NothingMore, Skipped, Failed }
-
-/// <summary>
 /// The walkthrough's routing and try-it decisions as plain state: no UI, no IPC,
 /// so every Back/Next/Skip/retry/pill edge is driven by tests instead of a
 /// screen a person has to stand on.
@@ -73,7 +64,7 @@ public sealed class FirstRunFlow
   }
 
   /// <summary>A section that lets the flow move on: fix applied and observed, none needed, or skipped.</summary>
-  public bool TrySucceeded => Try is TryState.Done or TryState.NothingMore or TryState.Skipped;
+  public bool TrySucceeded => Try is TryState.Fixed or TryState.NothingMore or TryState.Skipped;
 
   /// <summary>Ahead is allowed unless the fix is committed to failing.</summary>
   public bool CanContinue => Current != FlowStep.TryIt || TrySucceeded || Try == TryState.Skipped;
@@ -155,7 +146,7 @@ public sealed class FirstRunFlow
       case PillKind.Done:
       case PillKind.DoneUnverified:
         // A second success reads as NothingMore, not Done.
-        Try = TrySucceeded ? TryState.NothingMore : TryState.Done;
+        Try = TrySucceeded ? TryState.NothingMore : TryState.Fixed;
         TryMessage = title;
         return;
       // Before any success, NoChanges falls to default and marks the try Failed.
@@ -163,8 +154,8 @@ public sealed class FirstRunFlow
         Try = TryState.NothingMore;
         TryMessage = title;
         return;
-      case PillKind.AlreadyClean:
-      case PillKind.NothingToFix:
+      case PillKind.AlreadyChecked:
+      case PillKind.CheckedDeeper:
         Try = TryState.NothingMore;
         TryMessage = title;
         return;

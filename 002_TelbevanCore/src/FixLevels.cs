@@ -1,8 +1,5 @@
 namespace Telbevan.Core;
 
-/// <summary>Ordered from leanest to highest.</summary>
-public enum FixLevel { Light, Medium, More }
-
 public static class FixLevels
 {
   /// <summary>The free tier's obvious mistakes; a stored level that doesn't parse means this.</summary>

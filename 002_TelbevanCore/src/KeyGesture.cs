@@ -3,12 +3,6 @@ using System.Linq;
 
 namespace Telbevan.Core;
 
-public enum TriggerMode
-{
-    Tap,
-    Hold,
-}
-
 public readonly record struct TriggerSpec(int Vk, TriggerMode Mode)
 {
     /// <summary>

@@ -38,6 +38,7 @@ public enum FixErrorKind
     Network,
     Decoding,
     KeyStoreUnreadable,
+    Other,
 }
 
 /// <summary>Where the onboarding card currently is.</summary>
@@ -70,16 +71,6 @@ public enum TriggerMode
 {
     Tap,
     Press,
-}
-
-/// <summary>What the keyboard hook does with a key event.</summary>
-public enum KeyDecision
-{
-    Pass,
-    Swallow,
-    FirePass,
-    FireSwallow,
-    FireMask,
 }
 
 /// <summary>How writing the fix back went.</summary>

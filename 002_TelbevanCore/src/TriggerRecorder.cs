@@ -4,7 +4,7 @@ namespace Telbevan.Core;
 public sealed class TriggerRecorder
 {
     /// <summary>Keys accepted as a press trigger, besides F13 to F24.</summary>
-    static readonly HashSet<int> PressKeys = new() { Vk.Pause, Vk.Scroll, Vk.Insert, Vk.PrintScreen, Vk.Apps };
+    static readonly HashSet<int> PressKeys = new() { Vk.Pause, Vk.ScrollLock, Vk.Insert, Vk.PrintScreen, Vk.Apps };
 
     readonly SoloTapDetector taps = new();
 
@@ -51,11 +51,11 @@ public sealed class TriggerRecorder
     /// <summary>Returns one line for the card, or null.</summary>
     public static string? Warning(int vk) => vk switch
     {
-        Vk.RightAlt =>
+        Vk.RMenu =>
             "Right Alt is AltGr on many keyboards (€, @). A tap on its own is fine, but a held AltGr you change your mind about will fix.",
-        Vk.LeftWin or Vk.RightWin or Vk.LeftAlt =>
+        Vk.LWin or Vk.RWin or Vk.LMenu =>
             "Tapped on its own this key normally opens a menu; Telbevan stops that while it is your key.",
-        Vk.LeftCtrl =>
+        Vk.LControl =>
             "Some tools use a left Ctrl tap (Find my mouse is a double tap).",
         Vk.PrintScreen =>
             "PrtSc opens the screen capture tool on Windows 11; while it is your key it will not.",

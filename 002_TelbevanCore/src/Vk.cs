@@ -3,6 +3,7 @@ namespace Telbevan.Core;
 public static class Vk
 {
     public const int Shift = 0x10, Control = 0x11, Menu = 0x12, Pause = 0x13, CapsLock = 0x14;
+    public const int Return = 0x0D, Delete = 0x2E;
     public const int Escape = 0x1B, Space = 0x20;
     public const int PrintScreen = 0x2C, Insert = 0x2D;
     public const int LWin = 0x5B, RWin = 0x5C, Apps = 0x5D;
