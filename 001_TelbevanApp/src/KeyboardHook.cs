@@ -134,16 +134,16 @@ internal sealed class KeyboardHook : IDisposable
         var decision = m.OnKey(ev);
         switch (decision)
         {
-            case KeyDecision.FireAndPass:
+            case KeyDecision.FirePass:
                 Fired?.Invoke();
                 break;
-            case KeyDecision.FireAndSwallow:
+            case KeyDecision.FireSwallow:
                 Fired?.Invoke();
                 // A nonzero return stops the event from reaching later hooks and the focused app.
                 return 1;
             case KeyDecision.Swallow:
                 return 1;
-            case KeyDecision.FireMaskedAndSwallow:
+            case KeyDecision.FireMask:
                 // A masking key, then the trigger's release, stand in for the swallowed event.
                 Native.Send(Native.Key(MaskVk, up: false), Native.Key(MaskVk, up: true), Native.Key(ev.Vk, up: true));
                 Fired?.Invoke();

@@ -88,16 +88,16 @@ internal sealed class PillWindow : Window
     }
 
     /// <summary>
-    /// Presents one Pill at the anchor, or at the cursor when there is none. A None
+    /// Presents one Pill at the anchor, or at the cursor when there is none. A Hidden
     /// pill hides the window; a pill with AutoHideMs hides itself after that time.
     /// </summary>
     public void Present(Pill pill, Native.POINT? anchor)
     {
         // Stopped first so an earlier pill's auto-hide cannot hide this one.
         hide.Stop();
-        if (pill.Kind == PillKind.None) { Hide(); return; }
+        if (pill.Kind == PillKind.Hidden) { Hide(); return; }
         label.Text = pill.Title;
-        tick.Visibility = pill.Kind is PillKind.Done or PillKind.Confirm ? Visibility.Visible : Visibility.Collapsed;
+        tick.Visibility = pill.Kind is PillKind.Done or PillKind.DoneUnverified ? Visibility.Visible : Visibility.Collapsed;
         // Shown before measuring so the window has a handle and a PresentationSource for the DPI
         // transform.
         if (!IsVisible) { Show(); }

@@ -3,7 +3,7 @@ using Telbevan.Core;
 
 namespace Telbevan.App;
 
-internal static class Program
+internal static partial class Program
 {
     private sealed class UnconfiguredClient : IFixClient
     {

@@ -173,7 +173,7 @@ static partial class Program
         shown?.Dispose();
         startLog?.Write(SecondLaunchPolicy.LogLine(outcome, openFailure));
 
-        if (outcome == SecondLaunchOutcome.Timeout)
+        if (outcome == SecondLaunchOutcome.ShowTip)
             System.Windows.Forms.MessageBox.Show(
                 "Telbevan is already running. Look for the wave icon near the clock.", "Telbevan",
                 System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Information);
@@ -188,9 +188,9 @@ static partial class Program
     static int Run(string[] args)
     {
         using var single = new Mutex(false, MutexName);
-        // Owned from SecondInstance means the earlier instance went away during the wait, so this
+        // BecomeFirst from SecondInstance means the earlier instance went away during the wait, so this
         // launch carries on as the only instance.
-        if (!TryOwn(single) && SecondInstance(single) != SecondLaunchOutcome.Owned) return 0;
+        if (!TryOwn(single) && SecondInstance(single) != SecondLaunchOutcome.BecomeFirst) return 0;
 
         // Auto-reset, so each Set wakes the listener thread for exactly one pass.
         using var showEvent = new EventWaitHandle(false, EventResetMode.AutoReset, ShowEventName);
@@ -216,7 +216,7 @@ static partial class Program
         var notices = new NoticeBuffer();
         var url = ConfiguredApiBase();
         IFixClient client = url is not null
-            ? new HttpFixClient(url, DpapiKeyStore.Create(), () => FixLevel.Light, endMarks: () => GetSettings().EndMarks, notify: notices.Raise)
+            ? new HttpFixClient(url, DpapiKeyStore.Create(), () => FixLevel.Light, endMarks: () => GetSettings().EndMarks, onKeyNotSaved: notices.Raise)
             : new UnconfiguredClient();
         preparer = client;
         if (GetSettings().Onboarded) client.PrepareAsync();
@@ -436,12 +436,12 @@ static partial class Program
         foreach (var (name, step, result, note) in new (string, FlowStep, TryState?, string?)[]
         {
             ("welcome-1", FlowStep.Welcome, null, null),
-            ("welcome-2-how", FlowStep.How, null, null),
-            ("welcome-3-key", FlowStep.Key, null, null),
-            ("welcome-4-try", FlowStep.Try, null, null),
-            ("welcome-4b-fixed", FlowStep.Try, TryState.Fixed, null),
-            ("welcome-4c-failed", FlowStep.Try, TryState.Failed, "No connection"),
-            ("welcome-5-allset", FlowStep.Done, null, null)
+            ("welcome-2-how", FlowStep.HowItWorks, null, null),
+            ("welcome-3-key", FlowStep.YourKey, null, null),
+            ("welcome-4-try", FlowStep.TryIt, null, null),
+            ("welcome-4b-fixed", FlowStep.TryIt, TryState.Fixed, null),
+            ("welcome-4c-failed", FlowStep.TryIt, TryState.Failed, "No connection"),
+            ("welcome-5-allset", FlowStep.AllSet, null, null)
         })
         {
             var w = new WelcomeWindow(() => copy, _ => { }, null, new UnconfiguredClient(), null);
@@ -457,7 +457,7 @@ static partial class Program
             w.Close();
         }
 
-        foreach (var kind in new[] { PillKind.Fixing, PillKind.Restoring, PillKind.Nudge })
+        foreach (var kind in new[] { PillKind.Working, PillKind.Done, PillKind.NothingSelected })
         {
             var window = new PillWindow();
             // Presented far off screen so rendering the specimen shows nothing to the user.

@@ -109,14 +109,14 @@ internal sealed class TextReader : ITextReader
         {
             if (captured == null)
             {
-                return FieldCheck.NoElement;
+                return FieldCheck.Unknown;
             }
             capturedId = captured.GetRuntimeId();
-            return captured.Current.IsPassword ? FieldCheck.Password : FieldCheck.Ok;
+            return captured.Current.IsPassword ? FieldCheck.Password : FieldCheck.Readable;
         }
         catch (Exception)
         {
-            return FieldCheck.NoElement; // the element is already gone
+            return FieldCheck.Unknown; // the element is already gone
         }
     }
 
@@ -392,12 +392,12 @@ internal sealed class TextReader : ITextReader
                     var vpVerdict = WriteGuard.Recheck(focusUnchanged(),
                         tp.DocumentRange.GetText(-1), docAtRead, vp.Current.Value, valueAtRead,
                         range.GetText(-1), Original);
-                    if (vpVerdict != WriteVerdict.Allow)
+                    if (vpVerdict != WriteVerdict.Proceed)
                     {
                         return Moved(facts, vpVerdict.ToString());
                     }
                     // wrote is set before SetValue, so an exception thrown by the write is
-                    // reported as AmbiguousWrite, since the field may already have changed.
+                    // reported as AppliedUnverified, since the field may already have changed.
                     wrote = true;
                     vp.SetValue(fixedText);
                 }
@@ -405,7 +405,7 @@ internal sealed class TextReader : ITextReader
                 {
                     facts["via"] = "typed";
                     if (WriteGuard.AfterModifierWait(Native.WaitForModifiersReleased(600))
-                        == WriteVerdict.WaitModifiersOrAbort)
+                        == WriteVerdict.AbortModifiersHeld)
                     {
                         // A key still down would chord the typed text
                         // (Ctrl+A, Delete) — the destructive outcome the
@@ -448,7 +448,7 @@ internal sealed class TextReader : ITextReader
                     var typedVerdict = WriteGuard.Recheck(focusUnchanged(),
                         tp.DocumentRange.GetText(-1), docAtRead, TextReader.ValueOf(element), valueAtRead,
                         shown.Length == 0 ? "\0" : shown[0].GetText(-1), Original);
-                    if (typedVerdict != WriteVerdict.Allow)
+                    if (typedVerdict != WriteVerdict.Proceed)
                     {
                         return Moved(facts, typedVerdict.ToString());
                     }
@@ -466,7 +466,7 @@ internal sealed class TextReader : ITextReader
             }
             catch (Exception e)
             {
-                return Error(facts, e, wrote ? ReplaceOutcome.AmbiguousWrite : ReplaceOutcome.Aborted);
+                return Error(facts, e, wrote ? ReplaceOutcome.AppliedUnverified : ReplaceOutcome.Aborted);
             }
 
             // Verify: the surroundings are untouched and the fix landed.
@@ -484,11 +484,11 @@ internal sealed class TextReader : ITextReader
                 }
                 facts["landed"] = landed;
                 log.Event("replace_timing", facts);
-                return landed ? ReplaceOutcome.Replaced : ReplaceOutcome.Differs;
+                return landed ? ReplaceOutcome.Verified : ReplaceOutcome.Unverified;
             }
             catch (Exception e)
             {
-                return Error(facts, e, ReplaceOutcome.AmbiguousWrite);
+                return Error(facts, e, ReplaceOutcome.AppliedUnverified);
             }
         }
 
@@ -496,15 +496,15 @@ internal sealed class TextReader : ITextReader
         {
             facts["aborted"] = why;
             log.Event("replace_timing", facts);
-            // This always reports ModifiersHeld; the why text only goes to the log.
-            return ReplaceOutcome.ModifiersHeld;
+            // This always reports Aborted; the why text only goes to the log.
+            return ReplaceOutcome.Aborted;
         }
 
         private ReplaceOutcome Moved(Dictionary<string, object?> facts, string why = "")
         {
             facts["moved"] = why == "" ? "true" : why;
             log.Event("replace_timing", facts);
-            return ReplaceOutcome.Moved;
+            return ReplaceOutcome.TextMoved;
         }
 
         private ReplaceOutcome Error(Dictionary<string, object?> facts, Exception? e, ReplaceOutcome outcome)

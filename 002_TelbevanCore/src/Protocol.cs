@@ -110,5 +110,5 @@ public interface IKeyStore
 public interface ITextReader
 {
     FieldCheck CheckField();
-    ITextSession ReadUia();
+    ITextSession? ReadUia();
 }

@@ -68,7 +68,7 @@ sealed class FakeReader : ITextReader
     public FieldCheck Field = FieldCheck.Readable;
     public ITextSession Session = new FakeSession(new Capture.Nothing());
     public FieldCheck CheckField() => Field;
-    public ITextSession ReadUia() => Session;
+    public ITextSession? ReadUia() => Session;
 }
 
 sealed class PillLog : IPillView
