@@ -54,7 +54,7 @@ public class StartupTests
         Assert.True(log.Write("start"));
 
         Assert.Equal(Path.Combine(fallback, "telbevan-20260201.log"), log.WrittenPath);
-        var kept = Directory.GetFiles(fallback).Select(Path.GetFileName).Order().ToArray();
+        var kept = new DirectoryInfo(fallback).GetFiles().Select(f => f.Name).Order().ToArray();
         Assert.Equal(["telbevan-20260103.log", "telbevan-20260104.log", "telbevan-20260105.log", "telbevan-20260106.log", "telbevan-20260201.log"], kept);
 
         Assert.False(new StartupLog(Path.Combine(blocked, "logs")).Write("lost"));
