@@ -36,7 +36,6 @@ internal static class Brand
         ["title"] = 20,
         ["ui"] = 14,
         ["body"] = 13,
-        ["small"] = 12,
     };
 
     public static readonly FontFamily Sans = new("Segoe UI");

@@ -23,9 +23,9 @@ internal sealed class KeyPicker : StackPanel
     private readonly DispatcherTimer timeout = new() { Interval = TimeSpan.FromMilliseconds(KeyRecording.TimeoutMs) };
     private long startedAt;
 
-    public bool Recording { get; private set; }
+    private bool recording;
 
-    public long ElapsedMs => Recording ? Environment.TickCount64 - startedAt : 0;
+    public long ElapsedMs => recording ? Environment.TickCount64 - startedAt : 0;
 
     public KeyPicker(Func<AppSettings> get, Action<AppSettings> save, KeyboardHook? hook)
     {
@@ -52,10 +52,10 @@ internal sealed class KeyPicker : StackPanel
 
     private void Start()
     {
-        if (hook is null || Recording) { return; }
+        if (hook is null || recording) { return; }
         // The hook calls back on its own thread; the result is shown on this window's.
         hook.StartRecording(() => get().Trigger, result => Dispatcher.BeginInvoke(() => OnResult(result)));
-        Recording = true;
+        recording = true;
         startedAt = Environment.TickCount64;
         timeout.Start();
         change.IsEnabled = false;
@@ -64,9 +64,9 @@ internal sealed class KeyPicker : StackPanel
 
     public void Stop()
     {
-        if (!Recording) { return; }
+        if (!recording) { return; }
         hook?.StopRecording();
-        Recording = false;
+        recording = false;
         timeout.Stop();
         change.IsEnabled = hook is not null;
         Say("", "muted");
@@ -75,7 +75,7 @@ internal sealed class KeyPicker : StackPanel
     private void OnResult(RecorderResult result)
     {
         // A result queued before the recording stopped is dropped.
-        if (!Recording) { return; }
+        if (!recording) { return; }
         switch (result)
         {
             case RecorderResult.Refused refused:
