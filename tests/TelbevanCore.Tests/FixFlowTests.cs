@@ -59,12 +59,12 @@ public class FixFlowTests
     [Fact]
     public async Task An_api_error_shows_its_user_message_and_writes_nothing()
     {
-        api.Fix = _ => Task.FromResult(FakeApi.Json(402, """{"error":"limit"}"""));
+        api.Fix = _ => Task.FromResult(FakeApi.Json(429, """{"error":"daily_cap"}"""));
         var session = new FakeSession(new Capture.Selection("teh cat"));
         reader.Session = session;
 
         Assert.Equal(PillKind.Error, await Flow().RunAsync());
-        Assert.Equal("Weekly free fixes used", pills.Last.Title);
+        Assert.Equal("Daily limit reached. Try again tomorrow", pills.Last.Title);
         Assert.Null(session.Written);
     }
 

@@ -41,7 +41,9 @@ public class HttpFixClientTests
         var empty = await Assert.ThrowsAsync<FixException>(() => Client(new MemoryKeyStore("")).FixAsync("teh cat", []));
         Assert.Equal(FixErrorKind.KeyStoreUnreadable, empty.Kind);
 
-        var broken = new FileKeyStore(Path.GetTempFileName(), b => b, _ => throw new InvalidDataException());
+        using var dir = new TempDir();
+        File.WriteAllText(dir.File("device.key"), "garbled");
+        var broken = new FileKeyStore(dir.File("device.key"), b => b, _ => throw new InvalidDataException());
         var unreadable = await Assert.ThrowsAsync<FixException>(() => Client(broken).FixAsync("teh cat", []));
         Assert.Equal(FixErrorKind.KeyStoreUnreadable, unreadable.Kind);
         Assert.Empty(api.Calls);
@@ -74,15 +76,6 @@ public class HttpFixClientTests
     {
         var e = HttpFixClient.MapError(status, code);
         Assert.Equal((kind, status, code), (e.Kind, e.Status, e.Code));
-    }
-
-    [Fact]
-    public async Task An_error_body_reaches_MapError()
-    {
-        api.Fix = _ => Task.FromResult(FakeApi.Json(429, """{"error":"daily_cap"}"""));
-        var e = await Assert.ThrowsAsync<FixException>(() => Client(new MemoryKeyStore("k")).FixAsync("teh cat", []));
-        Assert.Equal(FixErrorKind.DailyCap, e.Kind);
-        Assert.Equal("Daily limit reached. Try again tomorrow", e.UserMessage);
     }
 
     [Fact]

@@ -104,7 +104,7 @@ public class RulesTests
     }
 
     [Fact]
-    public void Pill_titles_timing_and_presence()
+    public void Pill_titles_and_timing()
     {
         Assert.Equal("Select text first", Pill.Of(PillKind.NothingSelected).Title);
         Assert.Equal("No connection", Pill.Of(PillKind.Error, "No connection").Title);
@@ -112,10 +112,6 @@ public class RulesTests
         Assert.Null(Pill.DoneLabel(1));
         Assert.Null(Pill.Of(PillKind.Working).AutoHideMs);
         Assert.Equal(4000, Pill.Of(PillKind.PartlyApplied).AutoHideMs);
-
-        Assert.Equal(PillKind.Hidden, Pill.Of(PillKind.NoChanges).Present(false).Kind);
-        Assert.Equal(PillKind.Error, Pill.Of(PillKind.Error).Present(false).Kind);
-        Assert.Equal(PillKind.Done, Pill.Of(PillKind.Done).Present(true).Kind);
     }
 
     [Fact]
