@@ -41,9 +41,10 @@ internal static class Splash
 
                 // A 1px border in the line colour.
                 form.Paint += (_, e) =>
-                    e.Graphics.DrawRectangle(
-                        new Pen(Color.FromArgb(line.R, line.G, line.B)),
-                        0, 0, form.Width - 1, form.Height - 1);
+                {
+                    using var pen = new Pen(Color.FromArgb(line.R, line.G, line.B));
+                    e.Graphics.DrawRectangle(pen, 0, 0, form.Width - 1, form.Height - 1);
+                };
 
                 var label = new Label
                 {
