@@ -1,4 +1,3 @@
-using System.IO.Pipes;
 using Telbevan.Core;
 
 namespace Telbevan.App;
