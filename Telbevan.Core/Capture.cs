@@ -53,7 +53,7 @@ public static class SendPolicy
     {
         if (string.IsNullOrWhiteSpace(t))       return Refusal.OnlyWhitespace;
         // The limit counts UTF-16 code units (string.Length), not visible characters.
-        if (t.Length > 4000) return Refusal.TooLong;
+        if (t.Length > TextLimits.MaxChars) return Refusal.TooLong;
         return Refusal.None;
     }
 }

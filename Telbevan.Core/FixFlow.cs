@@ -38,15 +38,15 @@ public sealed class NullFlowLog : IFlowLog
 ///
 /// Order of operations:
 ///
-///     1. Status  .working ("Fixing…")           <-- ALWAYS FIRST
+///     1. Status  Working ("Fixing…")           <-- ALWAYS FIRST
 ///     2. field check and capture (never writes anything)
 ///     3. send policy: password, too long, single word, nothing selected, read
 ///        failure and focus change end here
 ///     4. POST /v1/fix
-///     5. guarded .guarded (text unchanged); a fallback source .tooSlow
-///     6. unchanged .noChanges, or .alreadyChecked/.checkedDeeper after a deeper pass
-///     7. write back → .done | .doneUnverified | .textMoved | .appliedUnverified
-///        | .partlyApplied | .guarded (aborted) | .error
+///     5. guarded Guarded (text unchanged); a fallback source TooSlow
+///     6. unchanged NoChanges, or AlreadyChecked/CheckedDeeper after a deeper pass
+///     7. write back → Done | DoneUnverified | TextMoved | AppliedUnverified
+///        | PartlyApplied | Guarded (aborted) | Error
 ///
 /// Notifications and toasts are banned, so the pill is the only surface.
 public sealed class FixFlow
@@ -65,7 +65,7 @@ public sealed class FixFlow
 
     /// The deepest pass known to be worth asking for: lowers when the API reports
     /// that a shallower pass was all it applied (see Escalation.Decide).
-    private int deepestPass = 3;
+    private int deepestPass = Escalation.DeepestPass;
 
     public FixFlow(
         ITextReader reader,
@@ -84,7 +84,7 @@ public sealed class FixFlow
     }
 
     /// Returns the status to surface. Re-entrant taps while a fix is already in flight
-    /// return <c>.hidden</c> rather than queuing a second request against the same
+    /// return <c>PillKind.Hidden</c> rather than queuing a second request against the same
     /// field; the existing run's own result stays on the pill.
     public async Task<PillKind> RunAsync(CancellationToken ct = default)
     {
@@ -145,7 +145,7 @@ public sealed class FixFlow
             case Refusal.Password: return End(PillKind.Password, s, "refused", "password");
             case Refusal.TooLong: return End(PillKind.TooLong, s, "refused", "too_long");
             // Over the per-request cap for a paragraph capture is its own refusal,
-            // not .tooLong.
+            // not TooLong.
             case Refusal.TooLongParagraph: return End(PillKind.TooLongParagraph, s, "refused", "too_long_paragraph");
             case Refusal.SingleToken: return End(PillKind.SingleWord, s, "refused", "single_token");
             case Refusal.ReadFailed: return End(PillKind.ReadFailed, s, "refused", "read_failed");
@@ -161,7 +161,7 @@ public sealed class FixFlow
         var text = CaptureText(capture)!;
         // Keep words (custom dictionary) soft-pin exact name/term spellings this
         // press already sees in the text; picked fresh, never persisted.
-        var keep = PersonalDictionary.Select(s.KeepWords, text, 50);
+        var keep = PersonalDictionary.Select(s.KeepWords, text, PersonalDictionary.PerRequest);
         var now = clock();
         var key = session.ElementKey;
         if (Escalation.Decide(last, key, text, now, 1, deepestPass) is not EscalationDecision.Pass decision)
@@ -186,7 +186,7 @@ public sealed class FixFlow
         catch (Exception e) when (e is not OperationCanceledException)
         {
             // A non-API failure (corrupt key store, decoding slip, impossible
-            // request) must still reach .error rather than leave the pill on
+            // request) must still reach Error rather than leave the pill on
             // Working. Only the exception's type name is logged.
             log.Event("api_error", new Dictionary<string, object>
             {
@@ -217,9 +217,9 @@ public sealed class FixFlow
 
         // The pass the API reports it ran (clamped for a malformed wire value): a
         // shallower pass than asked for is the deepest worth asking for from now on.
-        var applied = result.PassApplied is >= 1 and <= 3 ? result.PassApplied!.Value : pass;
+        var applied = result.PassApplied is >= 1 and <= Escalation.DeepestPass ? result.PassApplied!.Value : pass;
         if (applied < pass) deepestPass = applied;
-        else if (applied == 3) deepestPass = applied;
+        else if (applied == Escalation.DeepestPass) deepestPass = applied;
         // Only the middle is the fix's decision: the captured text's leading and
         // trailing whitespace is kept.
         var corrected = EdgeWhitespace.Keep(text, result.Fixed);

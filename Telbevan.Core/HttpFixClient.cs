@@ -67,7 +67,7 @@ public sealed class HttpFixClient : IFixClient, IDisposable
             body["level"] = FixLevels.Wire(level);
         body["style"] = "keep";
         body["endMarks"] = endMarks;
-        if (pass is >= 1 and <= 3)
+        if (pass is >= 1 and <= Escalation.DeepestPass)
             body["pass"] = pass;
         return body.ToJsonString();
     }
