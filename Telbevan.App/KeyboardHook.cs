@@ -10,9 +10,6 @@ namespace Telbevan.App;
 /// </summary>
 internal sealed class KeyboardHook : IDisposable
 {
-    /// <summary>An unassigned virtual key, sent to mask a swallowed trigger.</summary>
-    private const int MaskVk = 0xE8;
-
     /// <summary>
     /// True only when both hooks are installed. It is set before started is signaled, so Start's
     /// caller reads the final value unless the wait timed out.
@@ -145,7 +142,7 @@ internal sealed class KeyboardHook : IDisposable
                 return 1;
             case KeyDecision.FireMask:
                 // A masking key, then the trigger's release, stand in for the swallowed event.
-                Native.Send(Native.Key(MaskVk, up: false), Native.Key(MaskVk, up: true), Native.Key(ev.Vk, up: true));
+                Native.Send(Native.Key(Vk.Mask, up: false), Native.Key(Vk.Mask, up: true), Native.Key(ev.Vk, up: true));
                 Fired?.Invoke();
                 return 1;
         }

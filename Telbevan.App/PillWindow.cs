@@ -66,7 +66,7 @@ internal sealed class PillWindow : Window
             Effect = new DropShadowEffect { Color = Brand.Color("scrim"), Opacity = 1, BlurRadius = 16, ShadowDepth = 3, Direction = 270 }
         };
         Content = shell;
-        ((Border)Content).SizeChanged += (o, _) =>
+        shell.SizeChanged += (o, _) =>
         {
             var border = (Border)o;
             // A radius of half the height gives fully round ends; for example, a height of 40

@@ -100,7 +100,7 @@ static partial class Program
         // One failure, one report.
         if (Interlocked.Exchange(ref fatalOnce, 1) == 1) return;
 
-        var title = "Telbevan could not start";
+        var title = StartupFailure.Title;
         var body = "Telbevan hit an unexpected problem.";
         // Reporting must never take the dialog below down with it.
         try
@@ -167,7 +167,7 @@ static partial class Program
                 // two launches, strand one on a consumed signal.
                 return shown.WaitOne(waitMs);
             },
-            8000, 250);
+            SecondLaunchPolicy.TotalWaitMs, SecondLaunchPolicy.SliceMs);
 
         show?.Dispose();
         shown?.Dispose();
@@ -175,7 +175,7 @@ static partial class Program
 
         if (outcome == SecondLaunchOutcome.ShowTip)
             System.Windows.Forms.MessageBox.Show(
-                "Telbevan is already running. Look for the wave icon near the clock.", "Telbevan",
+                SecondLaunchPolicy.RunningTip, "Telbevan",
                 System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Information);
 
         return outcome;

@@ -29,7 +29,7 @@ internal static class Splash
 
                 var form = new SplashForm
                 {
-                    Text = "Telbevan is starting",
+                    Text = StartupSplash.Title,
                     FormBorderStyle = FormBorderStyle.None,
                     StartPosition = FormStartPosition.Manual,
                     TopMost = true,
@@ -70,7 +70,7 @@ internal static class Splash
                 // BeginInvoke, so it can be called from any thread. BeginInvoke needs a window
                 // handle, which is why the handle is forced just above. If Publish returns false,
                 // the form is disposed and no message loop ever starts.
-                if (!Life.Publish(() => form.BeginInvoke((System.Action)form.Close)))
+                if (!Life.Publish(() => form.BeginInvoke(form.Close)))
                 {
                     form.Dispose();
                     return;
@@ -110,7 +110,7 @@ internal static class Splash
                 var p = base.CreateParams;
                 // The tool-window style keeps the panel out of Alt+Tab. No-activate keeps focus on
                 // the field the user is working in.
-                p.ExStyle |= 0x00000080 /*WS_EX_TOOLWINDOW*/ | 0x08000000 /*WS_EX_NOACTIVATE*/;
+                p.ExStyle |= Native.WS_EX_TOOLWINDOW | Native.WS_EX_NOACTIVATE;
                 return p;
             }
         }
