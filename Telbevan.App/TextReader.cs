@@ -246,12 +246,12 @@ internal sealed class TextReader : ITextReader
         // null.
         var head = p.Text[..p.Back];
         var tail = p.Text[p.Back..];
-        var machines = new[]
+        var counts = new[]
         {
             (back: p.Back, fwd: p.Forward),
             (back: TextScope.TextElements(head), fwd: TextScope.TextElements(tail)),
         };
-        foreach (var (back, fwd) in machines)
+        foreach (var (back, fwd) in counts)
         {
             var r = caret.Clone();
             // Start moves back and End moves forward from a clone of the caret; zero counts skip
@@ -417,7 +417,7 @@ internal sealed class TextReader : ITextReader
                     // Limitation: one point-in-time snapshot — no TextPattern
                     // gives version/revision, so a change between the
                     // snapshot and Select() is undetectable.
-                    int? belowSelStart = null, overSelEnd = null;
+                    int? startCmp = null, endCmp = null;
                     try
                     {
                         var sel = tp.GetSelection();
@@ -425,14 +425,14 @@ internal sealed class TextReader : ITextReader
                         {
                             // These comparisons go to WriteGuard as they are. Both stay null when
                             // there is no selection or the read throws.
-                            belowSelStart = range.CompareEndpoints(
+                            startCmp = range.CompareEndpoints(
                                 TextPatternRangeEndpoint.Start, sel[0], TextPatternRangeEndpoint.Start);
-                            overSelEnd = range.CompareEndpoints(
+                            endCmp = range.CompareEndpoints(
                                 TextPatternRangeEndpoint.End, sel[0], TextPatternRangeEndpoint.End);
                         }
                     }
                     catch (Exception) { }
-                    if (!WriteGuard.SelectionStillThere(Capture is Capture.Paragraph, belowSelStart, overSelEnd))
+                    if (!WriteGuard.SelectionStillThere(Capture is Capture.Paragraph, startCmp, endCmp))
                     {
                         return Moved(facts, "selection_moved");
                     }
@@ -455,9 +455,9 @@ internal sealed class TextReader : ITextReader
                     // From here on, a failure is ambiguous because keystrokes may already have
                     // reached the field.
                     wrote = true;
-                    var (q, s) = Native.TypeText(fixedText);
-                    facts["typed"] = $"{q}/{s}";
-                    if (TypedWrite.Outcome(q, s) is { } early)
+                    var (sent, wanted) = Native.TypeText(fixedText);
+                    facts["typed"] = $"{sent}/{wanted}";
+                    if (TypedWrite.Outcome(sent, wanted) is { } early)
                     {
                         // A partial event keeps the hard row: the field is dirty.
                         return Error(facts, null, early);
