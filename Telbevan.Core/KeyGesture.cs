@@ -83,7 +83,7 @@ public sealed class SoloTapDetector
         lastEvent      = e;
         // Snapshot of this key's state before processing; the AltGr revert only uses it when this
         // event was the left Ctrl half.
-        heldBeforeLast = held.TryGetValue(e.Vk, out var hbl) ? (true, hbl) : (false, 0);
+        heldBeforeLast = held.TryGetValue(e.Vk, out var downAt) ? (true, downAt) : (false, 0);
         downBeforeLast = down;
 
         // A different-key event too far after a candidate's down loses it, even if no

@@ -79,9 +79,9 @@ public static class PersonalDictionary
             // For example, "teh" (3) gets 0, "word" (4) gets 1, and "spelling" (8) gets 2.
             var tol = n >= 7 ? 2 : n >= 4 ? 1 : 0;
             var best = int.MaxValue;
-            for (var i2 = 0; i2 <= tokens.Count - ew.Count; i2++)
+            for (var start = 0; start <= tokens.Count - ew.Count; start++)
             {
-                var window = tokens.GetRange(i2, ew.Count);
+                var window = tokens.GetRange(start, ew.Count);
                 if (window.SequenceEqual(ew)) { best = 0; break; }
                 if (tol == 0) continue;
                 // Passing tol as the cap lets Damerau stop early and return tol + 1 for anything
